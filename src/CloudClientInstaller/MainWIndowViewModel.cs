@@ -343,6 +343,7 @@ public bool SetAccessRightsToFolder(string folder, string account, FileSystemRig
                         Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
                         continue;
                     }
+                    Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
                     file.ExtractToFile(completeFileName, true);
                 }
             }
@@ -384,6 +385,13 @@ public bool SetAccessRightsToFolder(string folder, string account, FileSystemRig
 
             void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
         }
+
+        [ComImportAttribute]
+        [GuidAttribute("00021401-0000-0000-C000-000000000046")]
+        internal class ShellLink
+        {
+        }
+
         public bool CreateShortcut(string sourceExecutablePath, string linkPath, string descripton)
         {
             try
