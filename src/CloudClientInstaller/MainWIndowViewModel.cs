@@ -241,15 +241,26 @@ namespace Cyritia.Tools.CloudClientInstaller
 
         private async Task<string> GetDownloadLink(string version)
         {
-            using (var client = new HttpClient())
+            try
             {
-                var uri = "https://update.cyritia.com/Client/GetClientDownloadLink";
-                var json = "{ \"Version\" : \"" + version + "\" }";
-                using (var response = await client.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json")))
+                using (var client = new HttpClient())
                 {
-                    var apiResponse = await response.Content.ReadAsStringAsync();
-                    return apiResponse;
+                    var uri = "https://update.cyritia.com/Client/GetClientDownloadLink";
+                    var json = "{ \"Version\" : \"" + version + "\" }";
+                    using (var response = await client.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json")))
+                    {
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            return null;
+                        }
+                        var apiResponse = await response.Content.ReadAsStringAsync();
+                        return apiResponse;
+                    }
                 }
+            }
+            catch
+            {
+                return null;
             }
         }
 
