@@ -253,8 +253,7 @@ namespace Cyritia.Tools.CloudClientInstaller
                         {
                             return null;
                         }
-                        var apiResponse = await response.Content.ReadAsStringAsync();
-                        return apiResponse;
+                        return await response.Content.ReadAsStringAsync();
                     }
                 }
             }
