@@ -336,8 +336,7 @@ public bool SetAccessRightsToFolder(string folder, string account, FileSystemRig
                     return;
                 }
 
-                DirectoryInfo di = Directory.CreateDirectory(destinationDirectoryName);
-                string destinationDirectoryFullPath = di.FullName;
+                string destinationDirectoryFullPath = Directory.CreateDirectory(destinationDirectoryName).FullName;
 
                 foreach (ZipArchiveEntry file in archive.Entries)
                 {
